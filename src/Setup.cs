@@ -134,7 +134,7 @@ namespace SkidHubSetup
                     if (state == "progress") { SetWorking("Wird installiert …", "Dateien werden kopiert"); SetProgress(0.62); }
                     if (state == "done") ShowDone();
                     var t = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(900) };
-                    t.Tick += (_, __) => { t.Stop(); SaveShot(shot); w.Close(); };
+                    t.Tick += (_, __) => { t.Stop(); SaveShot(shot); working = false; w.Close(); };
                     t.Start();
                 };
             }
