@@ -125,7 +125,8 @@ namespace SkidHubSetup
             if (i >= 0 && i + 1 < args.Length)
             {
                 string shot = args[i + 1];
-                string state = Array.IndexOf(args, "--state") >= 0 ? args[Array.IndexOf(args, "--state") + 1] : "";
+                int j = Array.IndexOf(args, "--state");
+                string state = j >= 0 && j + 1 < args.Length ? args[j + 1] : "";
                 w.ContentRendered += (s, e) =>
                 {
                     // A fake older version makes Compare return > 0, so the update screen is
