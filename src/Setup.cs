@@ -232,10 +232,10 @@ namespace SkidHubSetup
             // shown = 0.40 and p = 0.30 stays at 0.40.
             p = Math.Max(shown, Math.Min(0.99, p));
             shown = p;
-            double w = bar.ActualWidth;
+            double width = bar.ActualWidth;
             // Before the first layout pass ActualWidth is 0, so a 360 DIP width is assumed.
-            if (w <= 0) w = 360;
-            var a = new DoubleAnimation(w * p, TimeSpan.FromMilliseconds(380))
+            if (width <= 0) width = 360;
+            var a = new DoubleAnimation(width * p, TimeSpan.FromMilliseconds(380))
             {
                 EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }
             };
