@@ -295,7 +295,7 @@ namespace SkidHubSetup
                 {
                     detail.Text = Build.ProductName + " wird beendet …";
                     // CloseApp sleeps and waits on processes, so it runs off the UI thread.
-                    await Task.Run(new Action(CloseApp));
+                    await Task.Run(CloseApp);
                 }
 
                 detail.Text = "Dateien werden entpackt";
@@ -323,7 +323,7 @@ namespace SkidHubSetup
                     await Task.Delay(300);
                     // Directory size is summed off the UI thread, polled every 300 ms until the
                     // installer exits.
-                    long size = await Task.Run(new Func<long>(() => DirSize(watchDir)));
+                    long size = await Task.Run(() => DirSize(watchDir));
                     // Copying maps onto 6%–96% of the bar, measured against Build.InstalledBytes.
                     // For example, 202,843,185 bytes on disk gives 0.06 + 0.90 × 0.5 = 0.51.
                     SetProgress(0.06 + 0.90 * Math.Min(1.0, size / (double)Build.InstalledBytes));
